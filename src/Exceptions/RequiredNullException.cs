@@ -1,0 +1,30 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace Elladex.ErrorHandling.Exceptions;
+
+/// <summary>
+/// Обязательный параметр равен null
+/// </summary>
+public class RequiredNullException : CustomException
+{
+    /// <summary>
+    /// Текст ошибки..
+    /// </summary>
+    private const string ErrorMessage = "Необходимый параметр {0} не указан.";
+
+    /// <inheritdoc />
+    public RequiredNullException() : base(ErrorMessage)
+    {
+    }
+
+    /// <inheritdoc />
+    public RequiredNullException(string propertyName) : base(string.Format(ErrorMessage, propertyName))
+    {
+    }
+
+    /// <inheritdoc />
+    public override string ErrorTitle => "Ошибка не указанного параметра.";
+
+    /// <inheritdoc />
+    public override string ErrorCode => "validation";
+}
