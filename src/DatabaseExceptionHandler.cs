@@ -81,7 +81,7 @@ public class DatabaseExceptionHandler : IExceptionHandler
         if (dbException.InnerException is PostgresException exc)
         {
             problemDetails.Detail = exc.Message;
-            problemDetails.Extensions["errorCode"] = exc.ErrorCode;
+            problemDetails.Extensions["errorCode"] = exc.SqlState;
             // Unlisted SQL states fall back to the title assigned above, which is
             // dbException.Message.
             problemDetails.Title = exc.SqlState switch

@@ -38,6 +38,7 @@ public class ValidationExceptionHandler(ILogger<ValidationExceptionHandler> logg
             _logger.LogError(exception, "Ошибка валидации");
         }
 
+        httpContext.Response.StatusCode = StatusCodes.Status400BadRequest;
         var problemDetails = CreateProblemDetails(httpContext, validationEx);
         var problemJsonString = ToJson(problemDetails);
 
@@ -58,8 +59,7 @@ public class ValidationExceptionHandler(ILogger<ValidationExceptionHandler> logg
     /// <returns>Стандартизированное тело ответа на Http ошибку</returns>
     private static ProblemDetails CreateProblemDetails(in HttpContext context, in ValidationException exception)
     {
-        // The status is copied from the response as it already stands; this handler never sets
-        // one.
+        // The status is copied from the response, which TryHandleAsync has set to 400.
         var statusCode = context.Response.StatusCode;
 
         return new ProblemDetails

@@ -12,8 +12,13 @@ internal class CompanyIdRestrictionException : CustomException
     /// </summary>
     public const string ErrorMessage = "Ошибка использования данных другой компании.";
 
+    /// <summary>
+    /// Шаблон текста ошибки с идентификаторами компаний
+    /// </summary>
+    private const string ErrorMessageFormat = "Попытка использовать данные компании `{0}` для `{1}`";
+
     /// <inheritdoc />
-    public override string ErrorTitle => "Попытка использовать данные компании `{0}` для `{1}`";
+    public override string ErrorTitle => ErrorMessage;
 
     /// <inheritdoc />
     public override string ErrorCode => "wrong_company_id";
@@ -35,7 +40,7 @@ internal class CompanyIdRestrictionException : CustomException
     
     /// <inheritdoc />
     public CompanyIdRestrictionException(string expectedCompanyId, string entityCompanyId)
-        : base(string.Format(ErrorMessage, entityCompanyId, expectedCompanyId))
+        : base(string.Format(ErrorMessageFormat, entityCompanyId, expectedCompanyId))
     {
     }
 }

@@ -13,7 +13,7 @@ public class RequiredNullException : CustomException
     private const string ErrorMessage = "Необходимый параметр {0} не указан.";
 
     /// <inheritdoc />
-    public RequiredNullException() : base(ErrorMessage)
+    public RequiredNullException() : base("Необходимый параметр не указан.")
     {
     }
 

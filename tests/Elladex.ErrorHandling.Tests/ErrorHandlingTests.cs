@@ -52,8 +52,10 @@ public class ErrorHandlingTests
     public async Task ValidationException_ReportsItsValidationResult()
     {
         var result = new ValidationResult("Имя обязательно", ["first_name"]);
-        var (_, type, body) = await TestApp.ThrowAsync(() => throw new ValidationException(result, null, null));
+        var (status, type, body) = await TestApp.ThrowAsync(() => throw new ValidationException(result, null, null));
 
+        Assert.Equal(400, status);
+        Assert.Equal(400, body.GetProperty("status").GetInt32());
         Assert.Equal(ProblemJson, type);
         Assert.Equal("validation", Text(body, "errorCode"));
         Assert.Equal("Имя обязательно", Text(body, "detail"));
@@ -68,6 +70,7 @@ public class ErrorHandlingTests
 
         Assert.Equal(ProblemJson, type);
         Assert.Equal("Нарушение уникального ограничения", Text(body, "title"));
+        Assert.Equal(PostgresErrorCodes.UniqueViolation, Text(body, "errorCode"));
         Assert.Equal(postgres.Message, Text(body, "detail"));
         Assert.False(body.TryGetProperty("data", out _));
         Assert.False(body.TryGetProperty("stackTrace", out _));
