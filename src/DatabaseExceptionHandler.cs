@@ -32,7 +32,7 @@ public class DatabaseExceptionHandler : IExceptionHandler
     {
         // DbUpdateConcurrencyException derives from DbUpdateException, so this check matches
         // conflicts too. Which handler answers them depends on registration order.
-        if (exception is not DbUpdateException dbExceptionExc)
+        if (exception is not DbUpdateException dbException)
             return false;
         // Запишем ошибку в лог
         if (_logger.IsEnabled(LogLevel.Error))
@@ -40,7 +40,7 @@ public class DatabaseExceptionHandler : IExceptionHandler
 
         // This handler never sets a status code. Status in the body is whatever the response
         // already carries.
-        var problemDetails = CreateProblemDetails(in httpContext, in dbExceptionExc);
+        var problemDetails = CreateProblemDetails(in httpContext, in dbException);
         var problemDetailsJson = ToJson(in problemDetails);
         httpContext.Response.ContentType = "application/problem+json";
         await httpContext.Response.WriteAsync(problemDetailsJson, cancellationToken);
