@@ -40,7 +40,7 @@ public class OperationCancelledExceptionHandler : IExceptionHandler
         if (!httpContext.Response.HasStarted)
         {
             // Стандартный статус код отмены запроса клиентом
-            httpContext.Response.StatusCode = 499;
+            httpContext.Response.StatusCode = StatusCodes.Status499ClientClosedRequest;
         }
 
         var problemDetails = CreateProblemDetails(in httpContext);

@@ -24,7 +24,7 @@ internal static class TransientDbError
                 continue;
 
             // 40001: ошибка сериализации транзакции. 40P01: обнаружена взаимоблокировка.
-            if (pg.SqlState == "40001" || pg.SqlState == "40P01")
+            if (pg.SqlState == PostgresErrorCodes.SerializationFailure || pg.SqlState == PostgresErrorCodes.DeadlockDetected)
                 return true;
         }
 

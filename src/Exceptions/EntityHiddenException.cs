@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using Microsoft.AspNetCore.Http;
 
 namespace Elladex.ErrorHandling.Exceptions;
 
@@ -13,7 +14,7 @@ public class EntityHiddenException : CustomException
     public const string ErrorMessage = "Сущность {0} с ключом {1} скрыта и не может быть изменена";
 
     /// <inheritdoc/>
-    public override int? HttpStatusCode => 409;
+    public override int? HttpStatusCode => StatusCodes.Status409Conflict;
 
     /// <inheritdoc/>
     public override string ErrorTitle { get; } = "Сущность скрыта.";

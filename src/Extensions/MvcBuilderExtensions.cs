@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Infrastructure;
 using Microsoft.AspNetCore.Mvc.ModelBinding.Metadata;
@@ -58,7 +59,7 @@ public static class MvcBuilderExtensions
                 var details = factory.CreateValidationProblemDetails(
                     context.HttpContext,
                     context.ModelState,
-                    statusCode: 400,
+                    statusCode: StatusCodes.Status400BadRequest,
                     title: title);
 
                 // Without ContentTypes the formatter would write application/json.
